@@ -19,12 +19,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using MimeKit;
 
-ApplicationConfiguration.Initialize();
-
-WebApplication.CreateBuilder().Build()
-    .LogicaInvio()
-    .Run("http://localhost:33839");
-
 namespace RaltaVik
 {
     public static class Firma
