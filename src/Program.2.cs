@@ -114,7 +114,7 @@ public static class Program
                 if (dati.Length == 0 || dati.Length > 5 * 1024 * 1024)
                     return Results.Json(new { ok = false, errore = "Documento vuoto o oltre 5 MB" });
 
-                (byte[] firma, string digest) esito = default;
+                (byte[] firma, string soggetto) esito = default;
                 Exception? errore = null;
                 // Signing runs on the UI thread that owns the hidden form. Any exception is
                 // captured there and rethrown below, so the catch blocks of this handler still
@@ -126,7 +126,7 @@ public static class Program
                 });
                 if (errore is not null) throw errore;
                 // If esito.firma is null, the response carries an empty string instead of failing.
-                return Results.Json(new { ok = true, firma = Convert.ToBase64String(esito.firma ?? []), digest = esito.digest });
+                return Results.Json(new { ok = true, firma = Convert.ToBase64String(esito.firma ?? []), soggetto = esito.soggetto });
             }
             catch (CryptographicException e)
             {

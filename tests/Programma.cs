@@ -12,7 +12,7 @@ namespace RaltaVik.Tests;
 /// The built program, run as a user would from a copy of its output folder (so that an origini.txt can
 /// lie beside it), on the fixed port 47321: one at a time.
 /// </summary>
-public sealed class Programma : IDisposable
+public class Programma : IDisposable
 {
     // tests/bin/<Configuration>/net10.0/ -> src/bin/<Configuration>/net10.0/
     static readonly string Build = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
@@ -24,9 +24,7 @@ public sealed class Programma : IDisposable
     readonly StringBuilder uscita = new();
     public readonly Process Processo;
 
-    public Programma() : this(null, true) { }
-
-    public Programma(string? origini, bool attendi = true, IDictionary<string, string>? ambiente = null)
+    public Programma(string? origini = null, bool attendi = true, IDictionary<string, string>? ambiente = null)
     {
         foreach (string f in Directory.GetFiles(Build, "*", SearchOption.AllDirectories))
         {
@@ -87,3 +85,6 @@ public sealed class Programma : IDisposable
         Directory.Delete(cartella, true);
     }
 }
+
+/// <summary>One program for all the tests of a class.</summary>
+public class Avviato() : Programma(null);
