@@ -14,9 +14,11 @@ namespace RaltaVik.Tests;
 /// </summary>
 public class Programma : IDisposable
 {
-    // tests/bin/<Configuration>/net10.0/ -> src/bin/<Configuration>/net10.0/
-    static readonly string Build = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-        "../../../../src/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0"));
+    // tests/bin/<Configuration>/net10.0/ -> <project>/bin/<Configuration>/net10.0/
+    internal static string Compilato(string progetto) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
+        "../../../..", progetto, "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0"));
+
+    static readonly string Build = Compilato("src");
 
     public static readonly HttpClient Http = new() { BaseAddress = new Uri("http://127.0.0.1:47321") };
 
