@@ -6,12 +6,13 @@ namespace RaltaVik.Tests;
 public static class Servizi
 {
     public const string UtenteTs = "utente-ts", PasswordTs = "segreta-ts", PincodeTs = "1234567890";
+    public const string CasellaPec = "studio@pec.example", PasswordPec = "segreta-pec";
     public static readonly string Cartella = Directory.CreateTempSubdirectory("servizi-").FullName;
 
     static Servizi()
     {
         var p = Process.Start(new ProcessStartInfo("dotnet",
-            [Path.Combine(Programma.Compilato("stubs/Servizi"), "Servizi.dll"), Cartella, UtenteTs, PasswordTs, PincodeTs])
+            [Path.Combine(Programma.Compilato("stubs/Servizi"), "Servizi.dll"), Cartella, UtenteTs, PasswordTs, PincodeTs, CasellaPec, PasswordPec])
             { RedirectStandardOutput = true })!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { p.Kill(true); Directory.Delete(Cartella, true); };
         for (string? riga = ""; riga?.StartsWith("Servizi pronti") != true; riga = p.StandardOutput.ReadLine())

@@ -1,9 +1,10 @@
 // Stand-in for the outside services that RaltaVik talks to and that can't be had here: the Sistema TS
-// web service, reached unchanged through an HTTP proxy for its two fixed hosts.
-//   dotnet Servizi.dll <folder> <TS username> <TS password> <TS pincode>
+// web service, reached unchanged through an HTTP proxy for its two fixed hosts, and the PEC provider's
+// SMTP server for localhost (TLS from the start on port 4465, STARTTLS on 4587).
+//   dotnet Servizi.dll <folder> <TS username> <TS password> <TS pincode> <PEC mailbox> <PEC password>
 // It writes into <folder> the certificate of its test authority (ca.pem), its SanitelCF certificate
-// (SanitelCF.cer) and each file it accepts. Start RaltaVik with HTTPS_PROXY=http://127.0.0.1:3128 and
-// SSL_CERT_FILE=<folder>/ca.pem.
+// (SanitelCF.cer) and each file and message it accepts. Start RaltaVik with
+// HTTPS_PROXY=http://127.0.0.1:3128 and SSL_CERT_FILE=<folder>/ca.pem.
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -12,6 +13,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using SmtpServer;
 
 string cartella = Directory.CreateDirectory(args[0]).FullName;
 string utenteTs = args[1], passwordTs = args[2], pincodeTs = args[3];
@@ -132,6 +134,18 @@ async Task Tunnel(TcpClient cliente)
         await Task.WhenAny(flusso.CopyToAsync(altro), altro.CopyToAsync(flusso));
     }
 }
+
+// The PEC mail server: authentication only over TLS, and only for the mailbox given.
+var certificatoPec = CertificatoServer("localhost");
+var casellaPec = new CasellaPec(cartella, args[4], args[5]);
+var serviziPec = new SmtpServer.ComponentModel.ServiceProvider();
+serviziPec.Add((SmtpServer.Storage.IMessageStore)casellaPec);
+serviziPec.Add((SmtpServer.Authentication.IUserAuthenticator)casellaPec);
+var opzioniPec = new SmtpServerOptionsBuilder().ServerName("localhost");
+foreach (var (porta, tls) in new[] { (4465, true), (4587, false) })
+    opzioniPec.Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, porta)).IsSecure(tls).Certificate(certificatoPec)
+        .AuthenticationRequired(true).AllowUnsecureAuthentication(false));
+_ = new SmtpServer.SmtpServer(opzioniPec.Build(), serviziPec).StartAsync(CancellationToken.None);
 
 Console.WriteLine("Servizi pronti in " + cartella);
 await app.WaitForShutdownAsync();
