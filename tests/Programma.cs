@@ -81,6 +81,14 @@ public class Programma : IDisposable
     public static JsonElement Post(string percorso, object corpo) =>
         Chiedi(HttpMethod.Post, percorso, "http://127.0.0.1:47321", corpo).Content.ReadFromJsonAsync<JsonElement>().Result;
 
+    /// <summary>The motivo of a refused /invio-ts.php or /invio-sdi.php.</summary>
+    public static string Motivo(string percorso, object corpo)
+    {
+        var r = Post(percorso, corpo);
+        Assert.False(r.GetProperty("ok").GetBoolean());
+        return r.GetProperty("motivo").GetString()!;
+    }
+
     public void Dispose()
     {
         if (!Esci()) Processo.Kill(true);

@@ -18,12 +18,7 @@ public class SdiTests : IClassFixture<AvviatoConServizi>
 
     static JsonElement Invia(JsonObject richiesta) => Programma.Post("/invio-sdi.php", richiesta);
 
-    static string Motivo(JsonObject richiesta)
-    {
-        var r = Invia(richiesta);
-        Assert.False(r.GetProperty("ok").GetBoolean());
-        return r.GetProperty("motivo").GetString()!;
-    }
+    static string Motivo(JsonObject richiesta) => Programma.Motivo("/invio-sdi.php", richiesta);
 
     /// <summary>The message that the stand-in kept under the id in its reply.</summary>
     static MimeMessage Consegnato(JsonElement r)

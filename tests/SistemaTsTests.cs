@@ -29,12 +29,7 @@ public class SistemaTsTests : IClassFixture<AvviatoConServizi>
 
     static JsonElement Invia(JsonObject richiesta) => Programma.Post("/invio-ts.php", richiesta);
 
-    static string Motivo(JsonObject richiesta)
-    {
-        var r = Invia(richiesta);
-        Assert.False(r.GetProperty("ok").GetBoolean());
-        return r.GetProperty("motivo").GetString()!;
-    }
+    static string Motivo(JsonObject richiesta) => Programma.Motivo("/invio-ts.php", richiesta);
 
     /// <summary>The file that the stand-in kept under the answer's protocollo.</summary>
     static XElement Accolto(JsonElement r)
