@@ -30,6 +30,15 @@ public class SdiTests : IClassFixture<AvviatoConServizi>
         return messaggio;
     }
 
+    static void Allegato(MimeMessage m, string nome, string tipo, byte[] file)
+    {
+        var allegato = (MimePart)m.Attachments.Single();
+        Assert.Equal((nome, tipo), (allegato.FileName, allegato.ContentType.MimeType));
+        var contenuto = new MemoryStream();
+        allegato.Content.DecodeTo(contenuto);
+        Assert.Equal(file, contenuto.ToArray());
+    }
+
     [Fact]
     public void AccessoSuEntrambeLePorte()
     {
@@ -48,21 +57,13 @@ public class SdiTests : IClassFixture<AvviatoConServizi>
         var m = Consegnato(Invia(Richiesta("IT01234567890_00001.xml", xml)));
         Assert.Equal("Invio fattura IT01234567890_00001.xml", m.Subject);
         Assert.Equal("sdi01@pec.fatturapa.it", m.To.Mailboxes.Single().Address);
-        var allegato = (MimePart)m.Attachments.Single();
-        Assert.Equal(("IT01234567890_00001.xml", "application/xml"), (allegato.FileName, allegato.ContentType.MimeType));
-        var contenuto = new MemoryStream();
-        allegato.Content.DecodeTo(contenuto);
-        Assert.Equal(xml, contenuto.ToArray());
+        Allegato(m, "IT01234567890_00001.xml", "application/xml", xml);
 
         var firmata = Richiesta("IT01234567890_00002.xml.p7m", p7m, 4587, "tls");
         firmata["subject"] = "Fattura di marzo";
         m = Consegnato(Invia(firmata));
         Assert.Equal("Fattura di marzo", m.Subject);
-        allegato = (MimePart)m.Attachments.Single();
-        Assert.Equal(("IT01234567890_00002.xml.p7m", "application/pkcs7-mime"), (allegato.FileName, allegato.ContentType.MimeType));
-        contenuto = new MemoryStream();
-        allegato.Content.DecodeTo(contenuto);
-        Assert.Equal(p7m, contenuto.ToArray());
+        Allegato(m, "IT01234567890_00002.xml.p7m", "application/pkcs7-mime", p7m);
     }
 
     [Fact]
