@@ -35,14 +35,14 @@ public static class Program
         string radice = Path.Combine(AppContext.BaseDirectory, "www");
         var origini = LeggiOrigini();
 
-        var s = WebApplication.CreateBuilder(new WebApplicationOptions
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             ContentRootPath = AppContext.BaseDirectory,
             WebRootPath = radice,
         });
-        s.WebHost.UseUrls(Locale);
-        s.Logging.ClearProviders();
-        var srv = s.Build();
+        builder.WebHost.UseUrls(Locale);
+        builder.Logging.ClearProviders();
+        var srv = builder.Build();
 
         var json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
 
@@ -57,10 +57,10 @@ public static class Program
             bool dallaRadice = origine.Length == 0
                 ? HttpMethods.IsGet(ctx.Request.Method) || HttpMethods.IsHead(ctx.Request.Method)
                 : origine.Equals(Locale, StringComparison.OrdinalIgnoreCase);
-            var endpointPbx = cammino is "/stato" or "/certificati" or "/firma";
+            var endpointAperto = cammino is "/stato" or "/certificati" or "/firma";
             // Any other origin gets through only if it appears in origini and the path is one of
             // the three endpoints. Everything else gets a 403.
-            bool daAltraPagina = !dallaRadice && origine.Length > 0 && endpointPbx && origini.Contains(origine);
+            bool daAltraPagina = !dallaRadice && origine.Length > 0 && endpointAperto && origini.Contains(origine);
 
             if (!dallaRadice && !daAltraPagina)
             {

@@ -231,25 +231,25 @@ namespace RaltaVik
                 if (!root.TryGetProperty("documenti", out var docs) || docs.ValueKind != JsonValueKind.Array || docs.GetArrayLength() == 0)
                     return Errore("Nessuna fattura da inviare");
 
-                var precomp = new XElement("proprietario");
+                var proprietario = new XElement("proprietario");
                 var codProp3 = codProp.Split('-');
                 // codProp must be exactly three dash-separated parts, region, ASL and SSA, with a
                 // non-empty first part. Any other shape sends only the encrypted studio fiscal
                 // code.
                 if (codProp3.Length == 3 && codProp3[0] != "")   // vuoto: invio dal proprio studio
-                    precomp.Add(new XElement("codiceRegione", codProp3[0]),
+                    proprietario.Add(new XElement("codiceRegione", codProp3[0]),
                                 new XElement("codiceAsl", codProp3[1]),
                                 new XElement("codiceSSA", codProp3[2]));
-                precomp.Add(new XElement("cfProprietario", Cifra(studioCf)));
+                proprietario.Add(new XElement("cfProprietario", Cifra(studioCf)));
 
-                var prec = new XElement("precompilata", precomp);
+                var prec = new XElement("precompilata", proprietario);
                 int progr = 0;
                 foreach (var d in docs.EnumerateArray())
                 {
                     progr++;
                     string num = S(d, "numero"), emiss = S(d, "dataEmissione"), pag = S(d, "dataPagamento"),
-                           importo = S(d, "importo"), ts2 = S(d, "tipoSpesa"), cf = S(d, "cf").ToUpperInvariant();
-                    bool cittPagante = B(d, "opposizione");
+                           importo = S(d, "importo"), tipoSpesa = S(d, "tipoSpesa"), cf = S(d, "cf").ToUpperInvariant();
+                    bool opposizione = B(d, "opposizione");
 
                     // Validation stops at the first bad invoice, so nothing is sent unless every
                     // document passes. progr labels an invoice by position until its number is
@@ -262,10 +262,10 @@ namespace RaltaVik
                     if (!Regex.IsMatch(importo, @"^\d{1,5}\.\d{2}$")) return Errore($"Fattura {num}: importo non valido");
                     // The patient's fiscal code is required only when the patient has not opposed.
                     // With opposition, cfCittadino is omitted and flagOpposizione is 1.
-                    if (!cittPagante && !Regex.IsMatch(cf, "^[A-Z0-9]{16}$"))
+                    if (!opposizione && !Regex.IsMatch(cf, "^[A-Z0-9]{16}$"))
                         return Errore($"Fattura {num}: codice fiscale del paziente non valido");
                     string[] tipi = ["SP", "SR", "SV", "AD", "IC", "AA", "AS", "CT", "PI", "TK"];
-                    if (!tipi.Contains(ts2)) return Errore($"Fattura {num}: tipo spesa non valido");
+                    if (!tipi.Contains(tipoSpesa)) return Errore($"Fattura {num}: tipo spesa non valido");
 
                     var fatt = new XElement("documentoSpesa",
                         new XElement("idSpesa",
@@ -277,11 +277,11 @@ namespace RaltaVik
                     if (string.CompareOrdinal(pag, emiss) < 0)
                         fatt.Add(new XElement("flagPagamentoAnticipato", "1"));
                     fatt.Add(new XElement("flagOperazione", op));
-                    if (!cittPagante) fatt.Add(new XElement("cfCittadino", Cifra(cf)));
+                    if (!opposizione) fatt.Add(new XElement("cfCittadino", Cifra(cf)));
                     fatt.Add(new XElement("pagamentoTracciato", B(d, "tracciato") ? "SI" : "NO"),
                              new XElement("tipoDocumento", "F"),
-                             new XElement("flagOpposizione", cittPagante ? "1" : "0"));
-                    var voce = new XElement("voceSpesa", new XElement("tipoSpesa", ts2), new XElement("importo", importo));
+                             new XElement("flagOpposizione", opposizione ? "1" : "0"));
+                    var voce = new XElement("voceSpesa", new XElement("tipoSpesa", tipoSpesa), new XElement("importo", importo));
                     // IVA: aliquota oppure natura dell'esenzione, mai entrambe
                     string aliq = S(d, "aliquotaIVA"), nat = S(d, "naturaIVA");
                     // If both rate and nature are given, the rate wins and the nature is dropped.
