@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
-using RaltaVik;
 using MailKit;
 using MailKit.Net.Smtp;
 using MailKit.Security;
@@ -140,7 +139,7 @@ namespace RaltaVik
             {
                 // The hash covers the whole DER certificate, not the public key, so re-issuing the
                 // same key still gives a different value.
-                w.WriteOctetString(System.Security.Cryptography.SHA256.HashData(cert.RawData));
+                w.WriteOctetString(SHA256.HashData(cert.RawData));
                 using (w.PushSequence())
                 {
                     // IssuerSerial: GeneralNames is a sequence holding a directoryName, which is
@@ -213,14 +212,14 @@ namespace RaltaVik
                 if (!Regex.IsMatch(studioPiva, @"^\d{11}$")) manca.Add("partita IVA");
                 if (manca.Count > 0) return Errore("In Dati studio mancano: " + string.Join(", ", manca) + ".");
 
-                using var certTs = new System.Security.Cryptography.X509Certificates.X509Certificate2(
+                using var certTs = new X509Certificate2(
                     Convert.FromBase64String(S(root, "cert")));
                 using var rsa = certTs.GetRSAPublicKey()
                     ?? throw new InvalidOperationException("Il certificato SanitelCF non contiene una chiave RSA");
 
                 // dati sensibili cifrati con la chiave pubblica RSA (PKCS#1 v1.5)
                 string Cifra(string s) =>
-                    Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(s), System.Security.Cryptography.RSAEncryptionPadding.Pkcs1));
+                    Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(s), RSAEncryptionPadding.Pkcs1));
 
                 // The credentials test returns before any document is read. Reaching it still
                 // proves the certificate parsed and holds an RSA key.
@@ -338,7 +337,7 @@ namespace RaltaVik
                 }
 
                 // A 401 is checked before the body, since no codiceEsito is expected then.
-                if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (resp.StatusCode == HttpStatusCode.Unauthorized)
                     return Errore("Username o password del Sistema TS errati (o scaduti).");
                 string esito = Tag("codiceEsito");
                 // An empty esito means the body had no codiceEsito, for example a SOAP fault.
